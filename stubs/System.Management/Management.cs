@@ -74,6 +74,7 @@ namespace System.Management
     public class ManagementClass : ManagementBaseObject
     {
         private const int ERROR_INSTALL_PACKAGE_OPEN_FAILED = 1619;
+
         public ManagementClass(ManagementScope scope, ManagementPath path, object options)
         {
         }
