@@ -170,7 +170,7 @@ namespace BulkInstall
                 }
                 else
                 {
-                    AgentLogger.Instance.Log.WarnFormat("Invalid argument: {0}", arg);
+                    AgentLogger.Instance.Log.WarnFormat("Invalid argument: {0}", ar[0]);
                     return false;
                 }
             }

@@ -16,6 +16,7 @@ namespace BulkInstall.Tests
     {
         private static readonly string ExePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BulkInstall.exe");
         private static readonly string HostListPath = Path.Combine(Path.GetDirectoryName(ExePath), GeneralUtility.APMHOSTS_JSON);
+        private static readonly string LogPath = Path.Combine(GeneralUtility.GetAgentLogsPath(), "BulkInstall.exe.log");
 
         private static string NewServerName()
         {
@@ -72,7 +73,7 @@ namespace BulkInstall.Tests
                 Assert.Equal((int)InstallTaskStatus.Completed, Convert.ToInt32(missingEntry["installtaskstatus"]));
                 Assert.True(File.Exists("/" + installed + "/ADMIN$/" + GeneralUtility.APPFILTER_CONF));
 
-                string log = File.ReadAllText(Path.Combine(GeneralUtility.GetAgentLogsPath(), "BulkInstall.exe.log"));
+                string log = File.ReadAllText(LogPath);
                 string msiexecLine = log.Split('\n').Single(line => line.Contains(installed + "> msiexec"));
                 Assert.Contains("license.key=K editconfig=false appfilterconfigfile=appfilter.conf", msiexecLine);
                 Assert.DoesNotContain(password, log);
@@ -100,6 +101,7 @@ namespace BulkInstall.Tests
             RunProgram(arguments);
 
             Assert.Equal(before, File.ReadAllText(HostListPath));
+            Assert.DoesNotContain("/pwd=a=b", File.ReadAllText(LogPath));
         }
 
         [Fact]
