@@ -306,9 +306,9 @@ namespace BulkInstall
         }
       
         /// <summary>
-        /// Status starts at NotCopied, and each copy overwrites it with Copied or CopyFailed. So
-        /// the check below sees the result of the last copy attempted, and install runs only if
-        /// that was Copied.
+        /// Status starts at NotCopied, and each copy overwrites it with Copied or CopyFailed. A
+        /// config file is copied only while every copy before it succeeded, so install runs only
+        /// if all copies were Copied.
         /// </summary>
         static ServerResultModel CopyAndInstallAgent(string serverName)
         {          
@@ -318,11 +318,11 @@ namespace BulkInstall
             try
             {
                 CopyAgentMSI(serverResultModel,ADUserName, ADPassword, GeneralUtility.AgentMSIPath);
-                if (!string.IsNullOrEmpty(appFilterFilePath))
+                if (serverResultModel.Status == InstallStatus.Copied && !string.IsNullOrEmpty(appFilterFilePath))
                 {
                     CopyAgentConfigFile(serverResultModel,ADUserName, ADPassword, appFilterFilePath);
                 }
-                if (!string.IsNullOrEmpty(apmConfFilePath))
+                if (serverResultModel.Status == InstallStatus.Copied && !string.IsNullOrEmpty(apmConfFilePath))
                 {
                     CopyAgentConfigFile(serverResultModel,ADUserName, ADPassword, apmConfFilePath);
                 }

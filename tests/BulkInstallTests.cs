@@ -105,6 +105,38 @@ namespace BulkInstall.Tests
         }
 
         [Fact]
+        public void AServerWhoseMsiCopyFailsIsNotInstalled()
+        {
+            string server = NewServerName();
+            string appFilter = Path.GetTempFileName();
+            string setAside = GeneralUtility.AgentMSIPath + ".test";
+            bool hadMsi = File.Exists(GeneralUtility.AgentMSIPath);
+            if (hadMsi)
+            {
+                File.Move(GeneralUtility.AgentMSIPath, setAside);
+            }
+            Directory.CreateDirectory("/" + server + "/ADMIN$");
+            try
+            {
+                WriteHostList(server);
+
+                RunProgram("/user=U /pwd=P /domain=D /appfilterpath=" + appFilter);
+
+                var entry = (Hashtable)((Hashtable)JSONFormatter.Instance.ReadObjectFromFile(HostListPath))[server];
+                Assert.Equal((int)InstallStatus.CopyFailed, Convert.ToInt32(entry["status"]));
+            }
+            finally
+            {
+                Directory.Delete("/" + server, true);
+                File.Delete(appFilter);
+                if (hadMsi)
+                {
+                    File.Move(setAside, GeneralUtility.AgentMSIPath);
+                }
+            }
+        }
+
+        [Fact]
         public void FailedInstallsAreRecordedWithTheirMessage()
         {
             var unreachable = new ServerResultModel(NewServerName(), InstallStatus.Copied, string.Empty, InstallTaskStatus.NotStarted);
