@@ -58,7 +58,7 @@ namespace BulkInstall
         public RemoteComputerLogon(string remoteComputerName)
         {
             RemoteComputerName = remoteComputerName;           
-            CreateConnection(RemoteComputerName, null, null, true);    
+            CreateConnection(_remoteUNCName, null, null, true);    
         }
 
         public RemoteComputerLogon(string remoteComputerName, string userName, string password)
@@ -66,7 +66,7 @@ namespace BulkInstall
             RemoteComputerName = remoteComputerName;
             UserName = userName;
             Password = password;         
-            CreateConnection(RemoteComputerName, UserName, Password,false);
+            CreateConnection(_remoteUNCName, UserName, Password,false);
         }
 
         public RemoteComputerLogon(string remoteComputerName, string domainName, string userName, string password)
