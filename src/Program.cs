@@ -37,7 +37,8 @@ namespace BulkInstall
         private static ConcurrentDictionary<string, Hashtable> serverMap = new ConcurrentDictionary<string, Hashtable>();
         /// <summary>
         /// Serializes UpdateFile, which runs from the background loop, from every install
-        /// continuation and from the finally block in Main.
+        /// continuation and from the finally block in Main, with the continuations' writes to the
+        /// entries it serializes.
         /// </summary>
         private static object lockObj = new object();
 
@@ -284,9 +285,12 @@ namespace BulkInstall
                         // The key is always present, because the server names come from the same
                         // map that filled serverMap.
                         var hash = serverMap[result.ServerName];
-                        hash["status"] = (int)result.Status;
-                        hash["installtaskstatus"] = (int)result.InstallTaskStatus;
-                        hash["mesg"] = result.ErrorMessage;
+                        lock(lockObj)
+                        {
+                            hash["status"] = (int)result.Status;
+                            hash["installtaskstatus"] = (int)result.InstallTaskStatus;
+                            hash["mesg"] = result.ErrorMessage;
+                        }
                         // Each finished server rewrites the whole file under lockObj.
                         UpdateFile();
                     }
