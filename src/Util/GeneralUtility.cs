@@ -180,9 +180,7 @@ namespace BulkInstall.Util
         /// </summary>
         public static void InstallAgentinRemoteMachine(ServerResultModel serverResultModel, string domainname, string username, string password,string arguments)
         {
-            // This name must match APMINSIGHT_DOTNETAGENT_MSI, the name CopyFileToRemoteMachine
-            // gives the copied MSI.
-            var remoteFilePath = string.Format(@"\\{0}\ADMIN$\apminsight-dotnetagent.msi", serverResultModel.ServerName);
+            var remoteFilePath = string.Format(@"\\{0}\ADMIN$\{1}", serverResultModel.ServerName, APMINSIGHT_DOTNETAGENT_MSI);
             try
             {
                 ConnectionOptions conOption = new ConnectionOptions();
