@@ -159,10 +159,10 @@ namespace BulkInstall.Util
         {
             try
             {
-                string remoteDir = string.Format(@"\\{0}\ADMIN$\{1}", serverResultModel.ServerName, Path.GetFileName(localfilepath));
+                string remoteFilePath = string.Format(@"\\{0}\ADMIN$\{1}", serverResultModel.ServerName, Path.GetFileName(localfilepath));
                 using (new RemoteComputerLogon(serverResultModel.ServerName, domainName, username, password))
                 {
-                    File.Copy(localfilepath, remoteDir, true);
+                    File.Copy(localfilepath, remoteFilePath, true);
                     serverResultModel.Status = InstallStatus.Copied;
                 }
             }
