@@ -195,8 +195,7 @@ namespace BulkInstall
         /// </summary>
         static bool IsArgumentsValid(bool isAppFilterKeyPresent,bool isApmConfKeyPresent)
         {
-            var isValidArguments = false;
-            isValidArguments = !string.IsNullOrEmpty(adUserName) && !string.IsNullOrEmpty(adPassword) && !string.IsNullOrEmpty(adDomain);
+            var isValidArguments = !string.IsNullOrEmpty(adUserName) && !string.IsNullOrEmpty(adPassword) && !string.IsNullOrEmpty(adDomain);
                  
 
             if (isAppFilterKeyPresent)
@@ -297,8 +296,7 @@ namespace BulkInstall
                 });
 
             }
-            var resultTaskArray = resultTaskList.ToArray();
-            Task.WaitAll(resultTaskArray);
+            Task.WaitAll(resultTaskList.ToArray());
             sw.Stop();
             AgentLogger.Instance.Log.DebugFormat("Bulk Install task finished..");
             AgentLogger.Instance.Log.DebugFormat("Elapsed time : {0}", sw.Elapsed);

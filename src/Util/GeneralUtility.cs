@@ -39,13 +39,12 @@ namespace BulkInstall.Util
         {
 
             string dotNetAgentPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            string path = DOTNETAGENT;
 
             if (!string.IsNullOrEmpty(dotNetAgentPath))
 
             {
 
-                dotNetAgentPath = Path.Combine(dotNetAgentPath, path);
+                dotNetAgentPath = Path.Combine(dotNetAgentPath, DOTNETAGENT);
 
             }
 
