@@ -378,11 +378,11 @@ namespace BulkInstall
             sb.Append(" editconfig=false");
             if (!string.IsNullOrEmpty(appFilterFilePath))
             {
-                sb.AppendFormat(" appfilterconfigfile=appfilter.conf");
+                sb.AppendFormat(" appfilterconfigfile={0}", GeneralUtility.APPFILTER_CONF);
             }
             if (!string.IsNullOrEmpty(apmConfFilePath))
             {
-                sb.AppendFormat(" configfile=apminsight.conf");
+                sb.AppendFormat(" configfile={0}", GeneralUtility.APMINSIGHT_CONF);
             }
             return sb.ToString();
         }
@@ -431,7 +431,7 @@ namespace BulkInstall
             try
             {
                 AgentLogger.Instance.Log.DebugFormat("Installing agent to {0}",serverResultModel.ServerName);
-                AgentLogger.Instance.Log.DebugFormat("{0}> msiexec -i apminsight-dotnetagent.msi {1}",serverResultModel.ServerName, arguments);
+                AgentLogger.Instance.Log.DebugFormat("{0}> msiexec -i {1} {2}",serverResultModel.ServerName, GeneralUtility.APMINSIGHT_DOTNETAGENT_MSI, arguments);
                 GeneralUtility.InstallAgentinRemoteMachine(serverResultModel, adDomain, adUserName, adPassword, arguments);             
             }
             catch(Exception ex)
