@@ -454,7 +454,7 @@ namespace BulkInstall
                 {
                     AgentLogger.Instance.Log.DebugFormat("Updating file : {0}",GeneralUtility.APMHostsPath);
                     string json = JSONFormatter.Instance.ToJSON(serverMap);
-                    using (System.IO.StreamWriter file = new System.IO.StreamWriter(GeneralUtility.APMHostsPath, false))
+                    using (StreamWriter file = new StreamWriter(GeneralUtility.APMHostsPath, false))
                     {
                         file.WriteLine(json);
                     }
